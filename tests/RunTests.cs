@@ -13,22 +13,27 @@ public class RunTests : IDisposable
 {
     private static readonly string BuiltDir = AppDomain.CurrentDomain.BaseDirectory;
     private readonly string root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sdt_" + Guid.NewGuid())).FullName;
-    private string AppDir => Directory.CreateDirectory(Path.Combine(root, "app")).FullName;
-    private string ConfigHome => Path.Combine(root, "config");
-    private string DeployDir => Directory.CreateDirectory(Path.Combine(root, "serve", "deploy_dir")).FullName;
-    private string SetupDir => Path.Combine(root, "setup");
+    private readonly string appDir, configHome, deployDir, setupDir;
     private Process server;
+
+    public RunTests()
+    {
+        appDir = Directory.CreateDirectory(Path.Combine(root, "app")).FullName;
+        configHome = Path.Combine(root, "config");
+        deployDir = Directory.CreateDirectory(Path.Combine(root, "serve", "deploy_dir")).FullName;
+        setupDir = Path.Combine(root, "setup");
+    }
 
     private string Run()
     {
-        File.Copy(Path.Combine(BuiltDir, "SetupDemon.exe"), Path.Combine(AppDir, "SetupDemon.exe"));
-        var start = new ProcessStartInfo("mono", "SetupDemon.exe") { UseShellExecute = false, WorkingDirectory = AppDir };
-        start.EnvironmentVariables["XDG_CONFIG_HOME"] = ConfigHome;
+        File.Copy(Path.Combine(BuiltDir, "SetupDemon.exe"), Path.Combine(appDir, "SetupDemon.exe"));
+        var start = new ProcessStartInfo("mono", "SetupDemon.exe") { UseShellExecute = false, WorkingDirectory = appDir };
+        start.EnvironmentVariables["XDG_CONFIG_HOME"] = configHome;
         using (var setup = Process.Start(start))
         {
             Assert.True(setup.WaitForExit(60000));
         }
-        var log = Directory.GetFiles(AppDir, "SetupDemon.exe*.log").Single();
+        var log = Directory.GetFiles(appDir, "SetupDemon.exe*.log").Single();
         Assert.Matches(@"SetupDemon\.exe\d+\.log$", log);
         return File.ReadAllText(log);
     }
@@ -41,10 +46,10 @@ public class RunTests : IDisposable
 
     private void ServeJson(string json)
     {
-        File.Copy(Path.Combine(BuiltDir, "UpdateDemon.exe"), Path.Combine(DeployDir, "UpdateDemon.exe"));
-        File.WriteAllText(Path.Combine(DeployDir, "data.txt"), "data " + Guid.NewGuid());
+        File.Copy(Path.Combine(BuiltDir, "UpdateDemon.exe"), Path.Combine(deployDir, "UpdateDemon.exe"));
+        File.WriteAllText(Path.Combine(deployDir, "data.txt"), "data " + Guid.NewGuid());
         File.WriteAllText(Path.Combine(root, "serve", "outside.txt"), "outside");
-        File.WriteAllText(Path.Combine(DeployDir, "deploy_config.json"), json);
+        File.WriteAllText(Path.Combine(deployDir, "deploy_config.json"), json);
         server = Process.Start(new ProcessStartInfo("python3", $"-m http.server 80 --bind 127.0.0.1 --directory \"{Path.Combine(root, "serve")}\"") { UseShellExecute = false });
         for (int i = 0; ; i++)
         {
@@ -53,17 +58,19 @@ public class RunTests : IDisposable
         }
     }
 
+    private string[] StartedFiles() => Directory.GetFiles(root, "UpdateDemon.started", SearchOption.AllDirectories);
+
     private string StartedIn()
     {
-        for (int i = 0; i < 100 && !Directory.GetFiles(root, "UpdateDemon.started", SearchOption.AllDirectories).Any(); i++) Thread.Sleep(100);
-        return File.ReadAllText(Directory.GetFiles(root, "UpdateDemon.started", SearchOption.AllDirectories).Single());
+        for (int i = 0; i < 100 && !StartedFiles().Any(); i++) Thread.Sleep(100);
+        return File.ReadAllText(StartedFiles().Single());
     }
 
-    private void AssertNotHandedOver() => Assert.Empty(Directory.GetFiles(root, "UpdateDemon.started", SearchOption.AllDirectories));
+    private void AssertNotHandedOver() => Assert.Empty(StartedFiles());
 
     private void AssertLanded(string dir, params string[] names)
     {
-        foreach (var name in names) Assert.Equal(File.ReadAllBytes(Path.Combine(DeployDir, name)), File.ReadAllBytes(Path.Combine(dir, name)));
+        foreach (var name in names) Assert.Equal(File.ReadAllBytes(Path.Combine(deployDir, name)), File.ReadAllBytes(Path.Combine(dir, name)));
     }
 
     public void Dispose()
@@ -75,7 +82,7 @@ public class RunTests : IDisposable
     public void StartWithoutServerWritesTemplateAndLogsFailedDownload()
     {
         var log = Run();
-        var template = File.ReadAllText(Path.Combine(AppDir, "deploy_config_SetupDemon_tpl.json"));
+        var template = File.ReadAllText(Path.Combine(appDir, "deploy_config_SetupDemon_tpl.json"));
         Assert.Contains("UpdateDemon.exe", JsonHelper.Deserialize<DeployConfig>(template).SetupDemoConfig.FileInfoList.Select(f => f.FilePath));
         Assert.Contains("下载json文件失败。", log);
     }
@@ -83,10 +90,10 @@ public class RunTests : IDisposable
     [Fact]
     public void WholeFlowDownloadsIntoLocalSetupDirAndStartsUpdateDemonThere()
     {
-        Serve(SetupDir, "UpdateDemon.exe", "data.txt");
+        Serve(setupDir, "UpdateDemon.exe", "data.txt");
         Run();
-        Assert.Equal(new DirectoryInfo(SetupDir).FullName, StartedIn());
-        AssertLanded(SetupDir, "UpdateDemon.exe", "data.txt");
+        Assert.Equal(new DirectoryInfo(setupDir).FullName, StartedIn());
+        AssertLanded(setupDir, "UpdateDemon.exe", "data.txt");
     }
 
     [Fact]
@@ -95,14 +102,14 @@ public class RunTests : IDisposable
         Serve("", "UpdateDemon.exe", "data.txt");
         Run();
         var dir = StartedIn();
-        Assert.StartsWith(Path.Combine(ConfigHome, "SetupDemon", "SetupDemon"), dir);
+        Assert.StartsWith(Path.Combine(configHome, "SetupDemon", "SetupDemon"), dir);
         AssertLanded(dir, "UpdateDemon.exe", "data.txt");
     }
 
     [Fact]
     public void PathLeavingSetupDirIsRefused()
     {
-        Serve(SetupDir, "../outside.txt", "UpdateDemon.exe");
+        Serve(setupDir, "../outside.txt", "UpdateDemon.exe");
         var log = Run();
         Assert.Contains("下载../outside.txt文件失败。", log);
         Assert.False(File.Exists(Path.Combine(root, "outside.txt")));
@@ -112,7 +119,7 @@ public class RunTests : IDisposable
     [Fact]
     public void FileMissingOnServerStopsSetup()
     {
-        Serve(SetupDir, "data.txt", "missing.txt", "UpdateDemon.exe");
+        Serve(setupDir, "data.txt", "missing.txt", "UpdateDemon.exe");
         var log = Run();
         Assert.Contains("下载missing.txt文件失败。", log);
         AssertNotHandedOver();
@@ -124,7 +131,7 @@ public class RunTests : IDisposable
         ServeJson("this is not json");
         var log = Run();
         Assert.Contains(Record.Exception(() => JsonHelper.Deserialize<DeployConfig>("this is not json")).Message, log);
-        Assert.Equal(new[] { "deploy_config.json" }, Directory.GetFiles(ConfigHome, "*", SearchOption.AllDirectories).Select(Path.GetFileName));
+        Assert.Equal(new[] { "deploy_config.json" }, Directory.GetFiles(configHome, "*", SearchOption.AllDirectories).Select(Path.GetFileName));
         AssertNotHandedOver();
     }
 }
