@@ -359,7 +359,7 @@ namespace SetupDemon
             var sourceFile = new FileInfo(sourceFileName);
             var destFile = new FileInfo(destFileName);
             var backupFile = new FileInfo($"{sourceFile.FullName}_bak_{DateTime.Now.Ticks}_{Guid.NewGuid()}");
-            File.Copy(destFile.FullName, backupFile.FullName, true);
+            if (destFile.Exists) { File.Copy(destFile.FullName, backupFile.FullName, true); }
             File.Copy(sourceFile.FullName, destFile.FullName, true);
             for (int i = 0; i < reTryCount; i++)
             {

@@ -36,14 +36,16 @@ public class LogAndFileTests
     }
 
     [Fact]
-    public void FileCopyOverwritesDestinationAndLeavesNoBackup()
+    public void FileCopyOverwritesOrCreatesDestinationAndLeavesNoBackup()
     {
         var dir = NewDir();
-        string source = Path.Combine(dir.FullName, "source.bin"), dest = Path.Combine(dir.FullName, "dest.bin");
+        string source = Path.Combine(dir.FullName, "source.bin"), dest = Path.Combine(dir.FullName, "dest.bin"), fresh = Path.Combine(dir.FullName, "new.bin");
         File.WriteAllBytes(source, new byte[] { 1, 2, 3, 4, 5 });
         File.WriteAllBytes(dest, new byte[] { 9, 9 });
         Assert.True(FileUtil.FileCopy(source, dest));
         Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(dest));
+        Assert.True(FileUtil.FileCopy(source, fresh));
+        Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(fresh));
         Assert.Empty(dir.GetFiles("*_bak_*"));
     }
 }
