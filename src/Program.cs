@@ -128,6 +128,11 @@ namespace SetupDemon
                 log.log(ex.Message);
                 return;
             }
+            if (deployConfig?.SetupDemoConfig?.FileInfoList == null)
+            {
+                log.log("json文件中没有SetupDemoConfig.FileInfoList。");
+                return;
+            }
 
             var localSetupDir = new DirectoryInfo(Application.UserAppDataPath ?? "");
             if(!string.IsNullOrEmpty(deployConfig.SetupDemoConfig.LocalSetupDir))
