@@ -220,6 +220,7 @@ namespace SetupDemon
             writeStream = new FileStream(localfile, FileMode.Create);// 打开本地文件(如果文件不存在，则创建一个新文件)
 
             startPosition = 0;
+            Stream readStream = null;
 
             try
             {
@@ -228,7 +229,7 @@ namespace SetupDemon
                 if (startPosition > 0)
                     myRequest.AddRange((int)startPosition); //设置Range值
 
-                Stream readStream = myRequest.GetResponse().GetResponseStream();// 向服务器请求,获得服务器的回应数据流
+                readStream = myRequest.GetResponse().GetResponseStream();// 向服务器请求,获得服务器的回应数据流
                 byte[] btArray = new byte[2048];// 定义一个字节数据,用来向readStream读取内容和向writeStream写入内容
                 int contentSize = readStream.Read(btArray, 0, btArray.Length);// 向远程文件读第一次
 
@@ -249,6 +250,7 @@ namespace SetupDemon
             catch (Exception)
             {
                 writeStream.Close();
+                readStream?.Close();
                 flag = false; //返回false下载失败
             }
             return flag;
