@@ -346,7 +346,7 @@ namespace SetupDemon
             if (lfi == LogFileIdx.Guid) { rt = Guid.NewGuid().ToString(); }
             if (lfi == LogFileIdx.Random4Int) { rt = new Random().Next(1000, 9999).ToString(); }
             if (lfi == LogFileIdx.Random6Int) { rt = new Random().Next(100000, 999999).ToString(); }
-            if (lfi == LogFileIdx.FullNowString) { rt = DateTime.Now.ToString("yyyyMMddHHmmssms"); }
+            if (lfi == LogFileIdx.FullNowString) { rt = DateTime.Now.ToString("yyyyMMddHHmmssfff"); }
             return rt;
         }
         public void log(string log)

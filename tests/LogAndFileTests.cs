@@ -21,8 +21,6 @@ public class LogAndFileTests
     [Fact]
     public void LoggersForOneNameKeepTheNewestFiveFiles()
     {
-        // The names carry minute and second without padding; across the hour they shrink by two and no longer match.
-        while (DateTime.Now.Minute == 59 && DateTime.Now.Second > 40) Thread.Sleep(1000);
         var dir = NewDir();
         var made = new string[7];
         for (int i = 0; i < made.Length; i++)
@@ -30,7 +28,7 @@ public class LogAndFileTests
             var logger = LogUtil.FullNowStringRandom4IntLogger(Path.Combine(dir.FullName, "app.exe"));
             logger.log("line " + i);
             made[i] = dir.GetFiles("app.exe*.log").Select(f => f.Name).Except(made).Single();
-            Thread.Sleep(1100);
+            Thread.Sleep(10);
         }
         Assert.Equal(made.Skip(2).OrderBy(n => n), dir.GetFiles().Select(f => f.Name).OrderBy(n => n));
     }
