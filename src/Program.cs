@@ -140,7 +140,6 @@ namespace SetupDemon
                 localSetupDir = new DirectoryInfo(deployConfig.SetupDemoConfig.LocalSetupDir);
             }
 
-            int fileCount = deployConfig.SetupDemoConfig.FileInfoList.Length;
             bool downAndDelOk = deployConfig.SetupDemoConfig.FileInfoList.All(x =>
             {
                 string localFile = $"{localSetupDir}{sep}{x.FilePath}";
@@ -165,7 +164,7 @@ namespace SetupDemon
                 return;
             }
             var exePath = $"{localSetupDir}{sep}UpdateDemon.exe";
-            var proc = Process.Start(new ProcessStartInfo { FileName = exePath, WorkingDirectory = localSetupDir.FullName });
+            Process.Start(new ProcessStartInfo { FileName = exePath, WorkingDirectory = localSetupDir.FullName });
             log.log($"Process.Start(new ProcessStartInfo {{ FileName = {exePath},WorkingDirectory = {localSetupDir.FullName} }});");
         }
 
