@@ -105,10 +105,10 @@ namespace SetupDemon
             var nowDirInfo = new DirectoryInfo(Application.ExecutablePath).Parent;
             var sep = Path.DirectorySeparatorChar;
             string initjson = JsonHelper.Serialize(initConfig);
-            File.WriteAllText($"{nowDirInfo.FullName}{sep}deploy_config_{"SetupDemon"}_tpl.json", initjson, Encoding.UTF8);
+            File.WriteAllText($"{nowDirInfo.FullName}{sep}deploy_config_SetupDemon_tpl.json", initjson, Encoding.UTF8);
 
-            FileInfo deployFile = new FileInfo($"{Application.UserAppDataPath}{sep}{"deploy_config"}.json");
-            bool downLoadOk = HttpDownloadFile.Download(ConfingJsonRootUrl + ConfingJsonFileName, $"{deployFile}");
+            FileInfo deployFile = new FileInfo($"{Application.UserAppDataPath}{sep}deploy_config.json");
+            bool downLoadOk = HttpDownloadFile.Download(ConfingJsonRootUrl + ConfingJsonFileName, deployFile.FullName);
             if (!downLoadOk)
             {
                 log.log("下载json文件失败。");
@@ -117,7 +117,7 @@ namespace SetupDemon
             log.log($"下载json文件到{deployFile.FullName}。");
             log.log(initjson);
 
-            string json = File.ReadAllText($"{deployFile}", Encoding.UTF8);
+            string json = File.ReadAllText(deployFile.FullName, Encoding.UTF8);
             DeployConfig deployConfig;
             try
             {
