@@ -226,7 +226,7 @@ namespace SetupDemon
                 HttpWebRequest myRequest = (HttpWebRequest)HttpWebRequest.Create(url); // 设置参数
 
                 if (startPosition > 0)
-                    myRequest.AddRange((int)startPosition); //设置Range值
+                    myRequest.AddRange(startPosition); //设置Range值
 
                 readStream = myRequest.GetResponse().GetResponseStream();// 向服务器请求,获得服务器的回应数据流
                 byte[] btArray = new byte[2048];// 定义一个字节数据,用来向readStream读取内容和向writeStream写入内容
@@ -295,10 +295,9 @@ namespace SetupDemon
 
         public static T Deserialize<T>(string json)
         {
-            T obj = Activator.CreateInstance<T>();
             using (MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(json)))
             {
-                DataContractJsonSerializer serializer = new DataContractJsonSerializer(obj.GetType());
+                DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(T));
                 return (T)serializer.ReadObject(ms);
             }
         }
@@ -336,7 +335,7 @@ namespace SetupDemon
             FileInfo innerLogFile = new FileInfo(innerlogFileName);
             DirectoryInfo di = logFile.Directory;
             FileInfo[] fileInfos = di.GetFiles(logFile.Name.PadRight(innerLogFile.Name.Length - 3, '?') + ".log", SearchOption.TopDirectoryOnly);
-            fileInfos.ToList().OrderByDescending(x => x.Name).ToList().Skip(maxLogCount - 1).ToList().ForEach(x => x.Delete());
+            fileInfos.OrderByDescending(x => x.Name).Skip(maxLogCount - 1).ToList().ForEach(x => x.Delete());
         }
         private string GetLogFileIdxText(LogFileIdx lfi)
         {
